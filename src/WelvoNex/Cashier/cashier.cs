@@ -98,13 +98,19 @@ internal class StoreConnection : IDisposable {
 	/// </summary>
 	object Send(Uri address, string op, object body){
 		if(!local) return transport.Call(address,Data.Str(profile,"pin"),op,Data.Str(profile,"token"),session,Management,body);
-		HttpWebRequest request=(HttpWebRequest)WebRequest.Create(new Uri(address,"/api/"+op));
+		return Post(address,op,Data.Str(profile,"token"),session,Management,body,null);
+	}
+	/// <summary>
+	/// Shared by the local branch and Transport; check, when given, decides on the server certificate.
+	/// </summary>
+	internal static object Post(Uri address, string op, string token, string session, string management, object body, RemoteCertificateValidationCallback check){
+		HttpWebRequest request=(HttpWebRequest)WebRequest.Create(new Uri(address,"/api/"+op)); request.ServerCertificateValidationCallback=check;
 		request.Proxy=null; request.Method="POST"; request.ContentType="application/json; charset=utf-8"; request.AllowAutoRedirect=false;
 		// Connect timeout is 4.5 s and stream timeout 10 s; no proxy and no redirects are used.
 		request.KeepAlive=false; request.Timeout=4500; request.ReadWriteTimeout=10000;
-		request.Headers["Authorization"]="Bearer "+Data.Str(profile,"token");
+		request.Headers["Authorization"]="Bearer "+token;
 		request.Headers["X-Cashier-Session"]=session;
-		if(Management!="") request.Headers["X-Management-Session"]=Management;
+		if(management!="") request.Headers["X-Management-Session"]=management;
 		byte[] bytes=Encoding.UTF8.GetBytes(Data.Serialize(body));
 		request.ContentLength=bytes.Length; using(Stream stream=request.GetRequestStream()) stream.Write(bytes,0,bytes.Length);
 		try{ using(HttpWebResponse response=(HttpWebResponse)request.GetResponse()) using(StreamReader reader=new StreamReader(response.GetResponseStream())) return Data.Parse(reader.ReadToEnd()); }
