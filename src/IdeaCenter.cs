@@ -42,6 +42,7 @@ internal sealed class IdeaCenter : Form
         /// non-null key always draws.
         /// </summary>
         string snapshot;
+        Font heading, small;
 
         internal Conversation()
         {
@@ -74,12 +75,12 @@ internal sealed class IdeaCenter : Form
         {
             // Author in bold, stamp smaller in Slate, body in the base font; carriage returns are
             // stripped so only \n breaks lines.
-            using (Font heading = new Font(Font, FontStyle.Bold), small = new Font(Font.FontFamily, 9F))
-            {
-                Part("\n" + author, color, heading);
-                Part("    " + stamp + "\n", Slate, small);
-                Part(body.Replace("\r", "") + "\n", Ink, Font);
-            }
+            // The run fonts stay with the control, since Mono's RichTextBox keeps using them after
+            // they are appended.
+            if (heading == null) { heading = new Font(Font, FontStyle.Bold); small = new Font(Font.FontFamily, 9F); }
+            Part("\n" + author, color, heading);
+            Part("    " + stamp + "\n", Slate, small);
+            Part(body.Replace("\r", "") + "\n", Ink, Font);
         }
     }
 
