@@ -29,7 +29,7 @@ namespace WelvoNex.Cashier {
 
         public static void Navigation(TabControl tabs) {
             tabs.Padding = new Point(18, 6);
-            tabs.Font = new Font(tabs.Font, FontStyle.Bold);
+            tabs.SizeMode = TabSizeMode.Normal;
         }
     }
 
