@@ -29,7 +29,6 @@ namespace WelvoNex.Cashier {
 
         public static void Navigation(TabControl tabs) {
             tabs.Padding = new Point(18, 6);
-            tabs.SizeMode = TabSizeMode.Normal;
         }
     }
 
