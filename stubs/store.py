@@ -6,7 +6,8 @@ with a self-signed certificate made by the openssl command whose SHA-256 is the 
 
     python3 stubs/store.py [--data DIR] [--http PORT] [--https PORT]
 
-Operator commands on standard input: `allow [NUMBER]` (the store's 核对接入 button),
+Operator commands on standard input: `allow [NUMBER]` (the store's 核对接入 button, for a
+request of the last two minutes, as long as the connect dialog waits),
 `bind [PLAYER]` (a player finished the WeChat sign-in, which is not rebuilt either), `unbind`,
 `quit`. The AI of the idea window is not rebuilt: `ask` answers from the player's own text."""
 import argparse, datetime, hashlib, json, os, secrets, ssl, subprocess, sys, threading, time
@@ -142,7 +143,7 @@ class Store:
 
     def allow(self, number=None):
         for key in reversed(list(self.pending)):
-            if number is None or key[0] == number:
+            if (number is None or key[0] == number) and now() - self.pending[key] < 120:
                 del self.pending[key]
                 self.state["cashiers"][str(key[0])] = key[1]
                 self.save()

@@ -347,6 +347,14 @@ static class Tests
         form.submit.PerformClick();
         Until(() => form.note.Text == "已取消连接。请勿批准已取消的申请。", "cancelled");
         Shop.Line("收银台 06 撤回了接入申请");
+        // A request that the dialog gave up on after two minutes can no longer be allowed.
+        using (var transport = new Transport())
+        {
+            var hash = Hash(Guid.NewGuid().ToString("N"));
+            transport.Call(new Uri("https://127.0.0.1:" + Shop.Https + "/"), "", "cashier-pair", "", "", "", new { number = 12, keyhash = hash });
+            Shop.Line("收银台 12 申请接入"); Thread.Sleep(121000);
+            Shop.Say("allow 12"); Shop.Line("没有等待核对的接入申请");
+        }
     }
 
     // ---- jobs 2, 4 and 5: check, standalone cashier and host modes
