@@ -320,7 +320,6 @@ namespace WelvoNex.Cashier {
         }
 
         private async Task Start(bool renew) {
-            CancellationTokenSource localAttempt;
             // True once this call has started a request and must clean up after it.
             bool owned = false;
             StoreConnection client = null;
@@ -359,8 +358,7 @@ namespace WelvoNex.Cashier {
                 }
                 attempt = new CancellationTokenSource();
                 owned = true;
-                localAttempt = attempt;
-                cancel = localAttempt.Token;
+                cancel = attempt.Token;
                 again.Visible = false;
                 address.Enabled = number.Enabled = false; // one request at a time
                 note.Text = "正在连接门店服务端…";
