@@ -242,14 +242,13 @@ namespace WelvoNex.Cashier {
                 }
                 var history = Add(bar, "明细", () => History(queue));
                 Action update = () => {
-                    // This local status is the selected order's status string and hides the status
-                    // label field inside this lambda; it is empty when nothing is selected.
-                    var status = queue.SelectedItems.Count == 0 ? "" : Data.Str(Selected(queue), "status");
-                    pay.Enabled = status == "pending" || status == "submitted" || status == "review";
-                    exceptions["reject"].Visible = status == "pending";
-                    exceptions["failed"].Visible = status == "submitted" || status == "review";
-                    exceptions["review"].Visible = status == "submitted";
-                    history.Enabled = status != "";
+                    // The selected order's status; empty when nothing is selected.
+                    var state = queue.SelectedItems.Count == 0 ? "" : Data.Str(Selected(queue), "status");
+                    pay.Enabled = state == "pending" || state == "submitted" || state == "review";
+                    exceptions["reject"].Visible = state == "pending";
+                    exceptions["failed"].Visible = state == "submitted" || state == "review";
+                    exceptions["review"].Visible = state == "submitted";
+                    history.Enabled = state != "";
                 };
                 queue.SelectedIndexChanged += (_, __) => update();
                 // Called once here so the buttons start in the no-selection state before any data
@@ -490,10 +489,9 @@ namespace WelvoNex.Cashier {
             // submitted or review status.
             Fill(queue, Data.Rows(desk["orders"]).Where(OrderActive), OrderRow);
             // Counts only pending orders among the rows shown and sums their cents: two rows of
-            // 1500 and 250 give "2 笔 ¥ 17.50". this.pending is the label, because the local list
-            // hides the field name.
-            var pending = queue.Items.Cast<ListViewItem>().Select(i => (Dictionary<string, object>)i.Tag).Where(OrderWaiting).ToList();
-            this.pending.Text = "待办理  " + pending.Count + " 笔     ¥ " + Money(pending.Sum(OrderAmount));
+            // 1500 and 250 give "2 笔 ¥ 17.50".
+            var waiting = queue.Items.Cast<ListViewItem>().Select(i => (Dictionary<string, object>)i.Tag).Where(OrderWaiting).ToList();
+            pending.Text = "待办理  " + waiting.Count + " 笔     ¥ " + Money(waiting.Sum(OrderAmount));
             Fill(machines, Data.Rows(desk["seats"]), r => new[] { Data.Str(r, "seat"), Data.Str(r, "nickname"), Data.Str(r, "member") });
             // Runs only after a fresh connect. The note flags a connection that has no visible
             // tabs, and the journal is re-queried if it is the open page.
@@ -609,8 +607,7 @@ namespace WelvoNex.Cashier {
                 f.BackColor = Color.White; f.ForeColor = DeskStyle.Ink; ok.Height = cancel.Height = 32;
                 DeskStyle.Action(ok, false, true); DeskStyle.Action(cancel, false); actions.Controls.Add(ok); actions.Controls.Add(cancel); panel.Controls.Add(actions, 1, names.Length + 1);
                 f.AcceptButton = ok; f.CancelButton = cancel;
-                var result = f.ShowDialog(Application.OpenForms[0]) == DialogResult.OK ? boxes.Select(x => secret ? x.Text : x.Text.Trim()).ToArray() : null;
-                return result;
+                return f.ShowDialog(Application.OpenForms[0]) == DialogResult.OK ? boxes.Select(x => secret ? x.Text : x.Text.Trim()).ToArray() : null;
             }
         }
 
