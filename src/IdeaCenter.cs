@@ -551,11 +551,11 @@ internal sealed class IdeaCenter : Form
             // send resends the same id, while any change gets a fresh one.
             string key = topic + "\0" + full + "\0" + text;
             if (key != requestKey) { requestKey = key; requestId = Id(); }
-            var order = await Api("ask", new { draft = topic, request = requestId, text, plan = full });
-            if (Get(order, "id").Length == 0) throw new Exception("还未收到发送确认，请重试。");
+            var item = await Api("ask", new { draft = topic, request = requestId, text, plan = full });
+            if (Get(item, "id").Length == 0) throw new Exception("还未收到发送确认，请重试。");
             requestKey = requestId = "";
             // LoadChat later matches this id to copy the finished plan into the editor.
-            if (full) generated = Get(order, "id");
+            if (full) generated = Get(item, "id");
             // Cleared only if the user has not typed more during the request.
             if (prompt.Text == input) prompt.Clear();
             waiting = true; Info("已发送，正在等待 AI 回复…"); await LoadChat();
@@ -615,10 +615,10 @@ internal sealed class IdeaCenter : Form
         }
         int remaining = Convert.ToInt32(data["remaining"]); bool ready = (bool)data["ready"];
         // sale and active may come back null; Get turns that into empty values.
-        var sale = (Dictionary<string, object>)data["sale"]; string state2 = Get(sale, "state");
+        var sale = (Dictionary<string, object>)data["sale"]; string saleState = Get(sale, "state");
         // A purchase in these states still awaits the cashier, which hides purchase buttons and
         // keeps Poll reloading.
-        order = new[] { "quoted", "pending", "submitted", "review" }.Contains(state2);
+        order = new[] { "quoted", "pending", "submitted", "review" }.Contains(saleState);
         string renew = Stamp(Get((Dictionary<string, object>)data["active"], "expires"));
         unavailable = !ready ? "AI 未启用或平台今日预算已用完，请联系门店或稍后刷新。" : remaining <= 0 ? "次数已用完，可查看可购套餐或稍后刷新。" : "";
         quota.Text = DisplayName(Get(data, "pack")) + "  ·  剩余 " + remaining + " / " + Get(data, "limit") + " 次" +
@@ -654,11 +654,11 @@ internal sealed class IdeaCenter : Form
     /// </summary>
     async Task Buy(Dictionary<string, object> p, string method, string label)
     {
-        string order = Get(p, "pack"), purpose = order == "once" ? "付款即重置，至北京时间零点或当前套餐到期，以较早者为准。"
-            : order == "month" ? "自付款起连续 30 天，每天北京时间零点重置。" : "自付款起 24 小时有效，跨零点不重置。";
+        string pack = Get(p, "pack"), purpose = pack == "once" ? "付款即重置，至北京时间零点或当前套餐到期，以较早者为准。"
+            : pack == "month" ? "自付款起连续 30 天，每天北京时间零点重置。" : "自付款起 24 小时有效，跨零点不重置。";
         if (!Confirm("购买本店 AI 互动 · " + label + "\n" + purpose + "\n请在收银台核实并支付，确认后生效。")) return;
-        await Api("buy", new { request = Id(), pack = order, amount = p["price"], method, quota = p["quota"] });
-        this.order = true; await LoadChat();
+        await Api("buy", new { request = Id(), pack, amount = p["price"], method, quota = p["quota"] });
+        order = true; await LoadChat();
     }
 
     /// <summary>
@@ -701,13 +701,13 @@ internal sealed class IdeaCenter : Form
             Choice item = (Choice)projects.Items[e.Index];
             Rectangle bounds = e.Bounds; bool current = (e.State & DrawItemState.Selected) != 0;
             using (SolidBrush fill = new SolidBrush(current ? Violet : Mist)) e.Graphics.FillRectangle(fill, bounds);
-            Rectangle named = new Rectangle(bounds.X + 12, bounds.Y + 6, bounds.Width - 22, bounds.Height / 2 - 5);
+            Rectangle line = new Rectangle(bounds.X + 12, bounds.Y + 6, bounds.Width - 22, bounds.Height / 2 - 5);
             var format = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter;
             using (Font title = new Font(Font, FontStyle.Bold))
-                TextRenderer.DrawText(e.Graphics, item.Label, title, named, current ? Color.White : Ink, format);
-            named.Offset(0, bounds.Height / 2 - 5);
+                TextRenderer.DrawText(e.Graphics, item.Label, title, line, current ? Color.White : Ink, format);
+            line.Offset(0, bounds.Height / 2 - 5);
             using (Font small = new Font(Font.FontFamily, 9F))
-                TextRenderer.DrawText(e.Graphics, item.Detail, small, named, current ? Color.White : Slate, format);
+                TextRenderer.DrawText(e.Graphics, item.Detail, small, line, current ? Color.White : Slate, format);
             e.DrawFocusRectangle();
         };
         side.Controls.Add(projects); side.Controls.Add(paging); side.Controls.Add(heading);
